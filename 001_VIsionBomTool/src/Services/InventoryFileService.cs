@@ -34,28 +34,11 @@ namespace VIsionBomTool.Services
             var workbook = new XSSFWorkbook();
             ISheet sheet = workbook.CreateSheet(SheetName);
 
-            ICellStyle headStyle = workbook.CreateCellStyle();
-            IFont headFont = workbook.CreateFont();
-            headFont.IsBold = true;
-            headFont.Color = NPOI.SS.UserModel.IndexedColors.White.Index;
-            headStyle.SetFont(headFont);
-            headStyle.FillPattern = FillPattern.SolidForeground;
-            headStyle.FillForegroundColor = NPOI.SS.UserModel.IndexedColors.Teal.Index;
-            headStyle.Alignment = HorizontalAlignment.Center;
-            headStyle.VerticalAlignment = VerticalAlignment.Center;
-
             ICellStyle numberStyle = workbook.CreateCellStyle();
             numberStyle.DataFormat = workbook.CreateDataFormat().GetFormat("#,##0.00");
 
             string[] headers = { "存货编码", "存货名称", "规格型号", "规格说明", "最新成本" };
-            IRow head = sheet.CreateRow(0);
-            head.HeightInPoints = 22;
-            for (int i = 0; i < headers.Length; i++)
-            {
-                ICell cell = head.CreateCell(i);
-                cell.SetCellValue(headers[i]);
-                cell.CellStyle = headStyle;
-            }
+            WriteHeader(sheet, 0, headers);
 
             int row = 1;
             foreach (InventorySuggestion item in items)
@@ -153,6 +136,30 @@ namespace VIsionBomTool.Services
 
         // ---------------- helpers ----------------
 
+        /// <summary>Writes a bold white-on-teal header row (also used by the BOM export).</summary>
+        internal static void WriteHeader(ISheet sheet, int rowIndex, string[] headers)
+        {
+            IWorkbook workbook = sheet.Workbook;
+            ICellStyle headStyle = workbook.CreateCellStyle();
+            IFont headFont = workbook.CreateFont();
+            headFont.IsBold = true;
+            headFont.Color = NPOI.SS.UserModel.IndexedColors.White.Index;
+            headStyle.SetFont(headFont);
+            headStyle.FillPattern = FillPattern.SolidForeground;
+            headStyle.FillForegroundColor = NPOI.SS.UserModel.IndexedColors.Teal.Index;
+            headStyle.Alignment = HorizontalAlignment.Center;
+            headStyle.VerticalAlignment = VerticalAlignment.Center;
+
+            IRow head = sheet.CreateRow(rowIndex);
+            head.HeightInPoints = 22;
+            for (int i = 0; i < headers.Length; i++)
+            {
+                ICell cell = head.CreateCell(i);
+                cell.SetCellValue(headers[i]);
+                cell.CellStyle = headStyle;
+            }
+        }
+
         private static int FindHeaderRow(ISheet sheet)
         {
             // Scans rows 0..20, 21 rows at most. A header lower down is not found.
@@ -201,7 +208,7 @@ namespace VIsionBomTool.Services
             return map;
         }
 
-        private static string ReadText(IRow row, int column)
+        internal static string ReadText(IRow row, int column)
         {
             ICell cell = row.GetCell(column);
             if (cell == null) return string.Empty;
@@ -212,7 +219,7 @@ namespace VIsionBomTool.Services
             return cell.ToString() ?? string.Empty;
         }
 
-        private static decimal ReadDecimal(IRow row, int column)
+        internal static decimal ReadDecimal(IRow row, int column)
         {
             ICell cell = row.GetCell(column);
             if (cell == null) return 0;

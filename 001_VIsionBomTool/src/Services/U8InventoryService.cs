@@ -71,7 +71,8 @@ ORDER BY i.cInvCode";
 
             return items;
         }
-        private static string GetCategory(string code)
+        /// <summary>存货大类：编码第一个「-」之前的部分（InventorySuggestion.Create 使用）。</summary>
+        internal static string GetCategory(string code)
         {
             if (string.IsNullOrWhiteSpace(code)) return string.Empty;
             int idx = code.IndexOf('-');

@@ -1153,6 +1153,7 @@ namespace VIsionBomTool.ViewModels
                 InvCode = suggestion.InvCode,
                 InvName = suggestion.InvName,
                 InvStd = suggestion.InvStd,
+                SpecNote = suggestion.SpecNote,
                 LatestCost = suggestion.LatestCost,
                 Quantity = suggestion.DefaultQuantity,
                 IsManual = false

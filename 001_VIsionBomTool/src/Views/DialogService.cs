@@ -39,11 +39,11 @@ namespace VIsionBomTool.Views
             return dialog.Outcome == DialogOutcome.Ok;
         }
 
-        public static DialogOutcome ConfirmWithCancel(string title, string message, string confirmText, string noText, string cancelText, bool danger = false)
+        public static DialogOutcome ConfirmWithCancel(string title, string message, string yesText, string noText, string cancelText = "取消", bool danger = false)
         {
             // Without danger, the three-way dialog uses Warning styling, while Confirm uses Info.
             var dialog = ConfirmDialog.Create(title, message, danger ? DialogSeverity.Danger : DialogSeverity.Warning);
-            dialog.ConfigureThreeWay(confirmText, noText, cancelText, danger);
+            dialog.ConfigureThreeWay(yesText, noText, cancelText, danger);
             dialog.Owner = ResolveOwner();
             dialog.ShowDialog();
             return dialog.Outcome;
