@@ -14,7 +14,8 @@ namespace VisionBomTool.Tests
         public static string Fresh()
         {
             string home = Path.Combine(Path.GetTempPath(), "visionbom-tests", Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(home);
+            // GetFolderPath answers "" for a folder that does not exist, so it is made first.
+            Directory.CreateDirectory(Path.Combine(home, "data"));
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, "data"));
             Environment.SetEnvironmentVariable("VISIONBOM_HOME", Path.Combine(home, "update-root"));
             return home;

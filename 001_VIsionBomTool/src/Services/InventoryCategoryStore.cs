@@ -64,7 +64,7 @@ namespace VIsionBomTool.Services
             // A null category is grouped under the empty string. IsAllowed maps null the same way,
             // so such items still match their own entry.
             var groups = catalog
-                .GroupBy(i => i.Category ?? string.Empty)
+                .GroupBy(i => i.Category ?? string.Empty, StringComparer.OrdinalIgnoreCase)
                 .OrderBy(g => g.Key, StringComparer.OrdinalIgnoreCase)
                 .ToList();
 
