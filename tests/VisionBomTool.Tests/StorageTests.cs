@@ -79,7 +79,8 @@ namespace VisionBomTool.Tests
             store.Build(catalog);
             // Ticked categories sort first, each part by name.
             Assert.Equal(new[] { "B", "C", "a" }, store.Categories.Select(c => c.Name).ToArray());
-            Assert.True(store.IsAllowed("A") == false && store.IsAllowed("c"));
+            Assert.False(store.IsAllowed("A"));
+            Assert.True(store.IsAllowed("c"));
             store.Save();
             Assert.Equal("B;C", repository.GetSetting(InventoryCategoryStore.SettingKey));
 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using NPOI.SS.UserModel;
 using VIsionBomTool.Models;
 
@@ -21,10 +20,7 @@ namespace VIsionBomTool.Services
         public static ImportResult Import(string path)
         {
             var result = new ImportResult();
-            IWorkbook workbook;
-            using (FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-                workbook = WorkbookFactory.Create(stream);
-            ISheet sheet = workbook.NumberOfSheets > 0 ? workbook.GetSheetAt(0) : null;
+            ISheet sheet = InventoryFileService.OpenFirstSheet(path);
             if (sheet == null)
             {
                 result.Errors.Add("文件中没有工作表。");

@@ -75,15 +75,7 @@ namespace VIsionBomTool.Services
         public static InventoryImportResult Import(string path)
         {
             var result = new InventoryImportResult();
-            IWorkbook workbook;
-            // FileShare.ReadWrite lets the file be read while another program still holds it open
-            // for writing.
-            using (FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-                workbook = WorkbookFactory.Create(stream);
-
-            // Only the first sheet is read, whatever its name. It need not be the sheet named
-            // SheetName.
-            ISheet sheet = workbook.NumberOfSheets > 0 ? workbook.GetSheetAt(0) : null;
+            ISheet sheet = OpenFirstSheet(path);
             if (sheet == null)
             {
                 result.Errors.Add("文件中没有工作表。");
@@ -135,6 +127,20 @@ namespace VIsionBomTool.Services
         }
 
         // ---------------- helpers ----------------
+
+        /// <summary>The first sheet of the workbook (also for the BOM import), or null when it has none.</summary>
+        internal static ISheet OpenFirstSheet(string path)
+        {
+            IWorkbook workbook;
+            // FileShare.ReadWrite lets the file be read while another program still holds it open
+            // for writing.
+            using (FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                workbook = WorkbookFactory.Create(stream);
+
+            // Only the first sheet is read, whatever its name. It need not be the sheet named
+            // SheetName.
+            return workbook.NumberOfSheets > 0 ? workbook.GetSheetAt(0) : null;
+        }
 
         /// <summary>Writes a bold white-on-teal header row (also used by the BOM export).</summary>
         internal static void WriteHeader(ISheet sheet, int rowIndex, string[] headers)

@@ -33,7 +33,7 @@ namespace VIsionBomTool.Services
 
         public string LastError { get; private set; }
 
-        public Version CurrentVersion
+        private static Version CurrentVersion
         {
             get { return typeof(UpdateService).Assembly.GetName().Version; }
         }
