@@ -181,6 +181,8 @@ namespace VIsionBomTool.Views
                 if (row != null)
                 {
                     MaterialGrid.ScrollIntoView(row);
+                    // The new row's container must exist before its cell can enter edit.
+                    MaterialGrid.UpdateLayout();
                     MaterialGrid.CurrentCell = new DataGridCellInfo(row, CodeColumn);
                     MaterialGrid.BeginEdit();
                 }
