@@ -11,7 +11,7 @@ namespace VIsionBomTool.Services
     public sealed class ConfigService
     {
         /// <summary>
-        /// The per-user data folder that every local file of the program lives in, beside the logs.
+        /// The per-user data folder that every local file of the program lives in, logs included.
         /// </summary>
         public static string DataDirectory
         {

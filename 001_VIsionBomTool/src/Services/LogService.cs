@@ -23,9 +23,7 @@ namespace VIsionBomTool.Services
         {
             get
             {
-                return Path.Combine(
-                    Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                    "VisionBomTool", "logs");
+                return Path.Combine(ConfigService.DataDirectory, "logs");
             }
         }
 
