@@ -19,7 +19,8 @@ namespace UpdateServer
                     string key = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "dev-private-key.xml"));
                     server.Publish(args[2], args[3], args.Length > 4 ? args[4] : null, key);
                 }
-                Console.WriteLine("UpdateServer: " + server.ManifestUrl + " (certificate " + server.Certificate.Thumbprint + "); Enter stops it.");
+                Console.WriteLine("UpdateServer: " + server.ManifestUrl + " (certificate " + server.CertificatePath + ", "
+                    + server.Certificate.Thumbprint + "); Enter stops it.");
                 Console.ReadLine();
             }
         }

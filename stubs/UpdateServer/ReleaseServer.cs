@@ -1,5 +1,6 @@
 // Stand-in for the release server that the online update reads. Serves one folder over HTTPS on
-// 127.0.0.1 with a self-signed certificate made at start, and publishes a package zip by writing a
+// 127.0.0.1 with a self-signed certificate kept in that folder (server.pfx, made at the first start;
+// server.cer is its public half to trust), and publishes a package zip by writing a
 // signed manifest.json beside it (UpdateSignature.CreateSignedManifest with the development private
 // key dev-private-key.xml, whose public half is 002's PublicKey.xml; a real release replaces both).
 using System;
@@ -25,17 +26,25 @@ namespace UpdateServer
         {
             _root = Path.GetFullPath(root);
             Directory.CreateDirectory(_root);
-            using (RSA key = RSA.Create(2048))
+            // A later start from the same folder serves the same certificate, so it is trusted once.
+            string pfxPath = Path.Combine(_root, "server.pfx");
+            Certificate = File.Exists(pfxPath) ? X509CertificateLoader.LoadPkcs12FromFile(pfxPath, null) : null;
+            if (Certificate == null || Certificate.NotAfter < DateTime.Now.AddDays(1))
             {
-                var request = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-                var names = new SubjectAlternativeNameBuilder();
-                names.AddIpAddress(IPAddress.Loopback);
-                request.CertificateExtensions.Add(names.Build());
-                using (X509Certificate2 created = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(30)))
+                using (RSA key = RSA.Create(2048))
                 {
-                    Certificate = X509CertificateLoader.LoadPkcs12(created.Export(X509ContentType.Pfx), null);
+                    var request = new CertificateRequest("CN=127.0.0.1", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                    var names = new SubjectAlternativeNameBuilder();
+                    names.AddIpAddress(IPAddress.Loopback);
+                    request.CertificateExtensions.Add(names.Build());
+                    using (X509Certificate2 created = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1)))
+                    {
+                        File.WriteAllBytes(pfxPath, created.Export(X509ContentType.Pfx));
+                    }
                 }
+                Certificate = X509CertificateLoader.LoadPkcs12FromFile(pfxPath, null);
             }
+            File.WriteAllText(CertificatePath, Certificate.ExportCertificatePem());
             _listener = new TcpListener(IPAddress.Loopback, port);
             _listener.Start();
             Port = ((IPEndPoint)_listener.LocalEndpoint).Port;
@@ -46,6 +55,9 @@ namespace UpdateServer
 
         /// <summary>The self-signed certificate; whoever trusts the server trusts this one alone.</summary>
         public X509Certificate2 Certificate { get; }
+
+        /// <summary>The certificate alone (PEM, no key), written into the folder for the program's machine to trust.</summary>
+        public string CertificatePath => Path.Combine(_root, "server.cer");
 
         public string ManifestUrl => "https://127.0.0.1:" + Port + "/manifest.json";
 
@@ -108,7 +120,8 @@ namespace UpdateServer
                     string[] requestLine = head.ToString().Split(' ');
                     string relative = requestLine.Length > 1 ? Uri.UnescapeDataString(requestLine[1].Split('?')[0]).TrimStart('/') : "";
                     string path = Path.GetFullPath(Path.Combine(_root, relative));
-                    bool found = requestLine[0] == "GET" && path.StartsWith(_root + Path.DirectorySeparatorChar, StringComparison.Ordinal) && File.Exists(path);
+                    bool found = requestLine[0] == "GET" && path.StartsWith(_root + Path.DirectorySeparatorChar, StringComparison.Ordinal) && File.Exists(path)
+                        && !path.EndsWith(".pfx", StringComparison.OrdinalIgnoreCase); // the private key stays unserved
                     byte[] body = found ? File.ReadAllBytes(path) : Encoding.UTF8.GetBytes("not found");
                     string status = found ? "200 OK" : "404 Not Found";
                     byte[] header = Encoding.ASCII.GetBytes("HTTP/1.1 " + status + "\r\nContent-Type: application/octet-stream\r\nContent-Length: "

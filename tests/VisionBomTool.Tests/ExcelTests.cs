@@ -104,7 +104,7 @@ namespace VisionBomTool.Tests
         }
 
         [Fact]
-        public void BomImportReportsBadNumbersAndMissingHeader()
+        public void BomImportReportsBadNumbersMissingHeaderAndNoRows()
         {
             string path = Sheet(
                 new[] { "项目名称", "线体" },
@@ -121,6 +121,10 @@ namespace VisionBomTool.Tests
             ImportResult noHeader = ExcelImportService.Import(Sheet(new[] { "项目名称", "线体" }, new[] { "M3", "2" }));
             Assert.Single(noHeader.Errors);
             Assert.Empty(noHeader.Stations);
+
+            ImportResult headerOnly = ExcelImportService.Import(Sheet(new[] { "工位", "存货编码", "数量" }));
+            Assert.Equal("文件中没有 BOM 数据。", Assert.Single(headerOnly.Errors));
+            Assert.Empty(headerOnly.Stations);
         }
     }
 }

@@ -84,10 +84,13 @@ namespace VisionBomTool.Tests
             Assert.True(File.Exists(Path.Combine(directory, "lib", "a.dll")));
             Assert.Equal(100, progress.Values[progress.Values.Count - 1]);
 
+            // The skip hides the version from the start-up check, not from the window's own check.
             update.SkipThisVersion();
-            await update.CheckAsync(false);
+            await update.CheckAsync(true);
             Assert.False(update.HasUpdate);
             Assert.Equal("9.9.0", update.Latest.Version);
+            await update.CheckAsync(false);
+            Assert.True(update.HasUpdate, update.LastError);
         }
 
         [Fact]

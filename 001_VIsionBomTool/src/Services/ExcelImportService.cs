@@ -94,6 +94,11 @@ namespace VIsionBomTool.Services
                 material.LineNo = station.Materials.Count + 1;
                 station.Materials.Add(material);
             }
+            // A file with the header alone must not clear the project's workstations.
+            if (result.Stations.Count == 0)
+            {
+                result.Errors.Add("文件中没有 BOM 数据。");
+            }
             return result;
         }
 

@@ -79,7 +79,8 @@ namespace VIsionBomTool.Services
                 UpdateCheckResult result = await Task.Run(() =>
                 {
                     UpdateState state = UpdateState.Load();
-                    UpdateCheckResult checkResult = UpdateClient.Check(settings, CurrentVersion, state.SkippedVersion);
+                    // A skipped version is hidden from the silent start-up check alone.
+                    UpdateCheckResult checkResult = UpdateClient.Check(settings, CurrentVersion, silent ? state.SkippedVersion : null);
                     state.LastCheckUtc = DateTime.UtcNow.ToString("o");
                     state.Save();
                     return checkResult;
