@@ -123,10 +123,10 @@ namespace VisionBomTool.Update
             string tempPath = path + ".tmp";
             // Written without a BOM, so the file holds exactly the value.
             File.WriteAllText(tempPath, value, new UTF8Encoding(false));
-            // File.Move will not overwrite, so the old file is deleted first. A reader in between
-            // finds no file and ReadText returns null.
-            if (File.Exists(path)) File.Delete(path);
-            File.Move(tempPath, path);
+            // File.Move will not overwrite, so an existing file is swapped for the temp file in one
+            // step by File.Replace, and a reader never finds the file missing.
+            if (File.Exists(path)) File.Replace(tempPath, path, null);
+            else File.Move(tempPath, path);
         }
     }
 }

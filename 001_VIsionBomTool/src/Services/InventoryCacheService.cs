@@ -35,7 +35,8 @@ namespace VIsionBomTool.Services
         public static void Save(List<InventorySuggestion> items)
         {
             Directory.CreateDirectory(ConfigService.DataDirectory);
-            // Written to a temporary file first, so a failed write leaves the old cache intact.
+            // Written to a temporary file first, so a failed write leaves the old cache intact;
+            // File.Replace then swaps it in one step, so the cache is never missing in between.
             string tempPath = CacheFilePath + ".tmp";
             using (FileStream stream = new FileStream(tempPath, FileMode.Create, FileAccess.Write))
             {
@@ -43,9 +44,12 @@ namespace VIsionBomTool.Services
             }
             if (File.Exists(CacheFilePath))
             {
-                File.Delete(CacheFilePath);
+                File.Replace(tempPath, CacheFilePath, null);
             }
-            File.Move(tempPath, CacheFilePath);
+            else
+            {
+                File.Move(tempPath, CacheFilePath);
+            }
         }
 
         public static DateTime? LastWriteTime()
