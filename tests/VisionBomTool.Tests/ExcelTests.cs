@@ -15,7 +15,7 @@ namespace VisionBomTool.Tests
     {
         private readonly string _home = TestHome.Fresh();
 
-        /// <summary>Writes a one-sheet workbook of text cells; a null cell is left out.</summary>
+        /// <summary>Writes a one-sheet workbook of text cells, or of formulas for "=..."; a null cell is left out.</summary>
         private string Sheet(params string[][] rows)
         {
             var workbook = new XSSFWorkbook();
@@ -25,9 +25,13 @@ namespace VisionBomTool.Tests
                 IRow row = sheet.CreateRow(r);
                 for (int c = 0; c < rows[r].Length; c++)
                 {
-                    if (rows[r][c] != null) row.CreateCell(c).SetCellValue(rows[r][c]);
+                    if (rows[r][c] == null) continue;
+                    if (rows[r][c].StartsWith("=")) row.CreateCell(c).SetCellFormula(rows[r][c].Substring(1));
+                    else row.CreateCell(c).SetCellValue(rows[r][c]);
                 }
             }
+            // Stores each formula's result in the file, as a spreadsheet program does on save.
+            XSSFFormulaEvaluator.EvaluateAllFormulaCells(workbook);
             string path = Path.Combine(_home, Guid.NewGuid().ToString("N") + ".xlsx");
             using (var stream = File.Create(path)) workbook.Write(stream, false);
             return path;
@@ -70,6 +74,14 @@ namespace VisionBomTool.Tests
             Assert.Equal(("名称三", "型号三", "说明三", 3m), (b.InvName, b.InvStd, b.SpecNote, b.LatestCost));
             Assert.Equal(0m, result.Items[0].LatestCost);
             Assert.Equal("第 3 行成本格式不正确，已按 0 处理。", Assert.Single(result.Errors));
+
+            // An exported file without its 规格型号 column, with costs computed by formulas.
+            InventoryImportResult computed = InventoryFileService.Import(Sheet(
+                new[] { "存货编码", "存货名称", "规格说明", "最新成本" },
+                new[] { "C-1", "名称", "说明", "=2*1.25" }));
+            Assert.Empty(computed.Errors);
+            InventorySuggestion c1 = computed.Items.Single();
+            Assert.Equal(("", "说明", 2.5m), (c1.InvStd, c1.SpecNote, c1.LatestCost));
 
             InventoryImportResult noHeader = InventoryFileService.Import(Sheet(new[] { "名称", "规格" }, new[] { "x", "y" }));
             Assert.Empty(noHeader.Items);

@@ -101,12 +101,12 @@ namespace VIsionBomTool.Services
                 string code = ReadText(row, map.Code).Trim();
                 if (code.Length == 0) continue;
 
-                string name = ReadText(row, map.Name).Trim();
-                string std = ReadText(row, map.Std).Trim();
-                // Spec is -1 when no header contains "说明". Spec is then left empty rather than
-                // read from a guessed column.
+                // A column is -1 when no header names it, e.g. Spec when none contains "说明". It is
+                // then left empty rather than read from a guessed column.
+                string name = map.Name >= 0 ? ReadText(row, map.Name).Trim() : string.Empty;
+                string std = map.Std >= 0 ? ReadText(row, map.Std).Trim() : string.Empty;
                 string spec = map.Spec >= 0 ? ReadText(row, map.Spec).Trim() : string.Empty;
-                decimal cost = ReadDecimal(row, map.Cost);
+                decimal cost = map.Cost >= 0 ? ReadDecimal(row, map.Cost) : 0;
                 // ReadDecimal returns -1 for text it cannot parse. Any negative cost, including a
                 // real one, is therefore reported and set to 0.
                 if (cost < 0)
@@ -196,9 +196,9 @@ namespace VIsionBomTool.Services
 
         private static ColumnMap MapColumns(IRow header)
         {
-            // These positions apply only to columns whose header text is not recognised. An
-            // exported file keeps cost in column 4, but its header "最新成本" remaps it.
-            var map = new ColumnMap { Code = 0, Name = 1, Std = 2, Spec = -1, Cost = 3 };
+            // A column whose header text is not recognised stays -1 and reads as empty; no
+            // position is guessed for it.
+            var map = new ColumnMap { Code = 0, Name = -1, Std = -1, Spec = -1, Cost = -1 };
             for (int c = 0; c < header.LastCellNum; c++)
             {
                 string text = ReadText(header, c);
@@ -218,22 +218,26 @@ namespace VIsionBomTool.Services
         {
             ICell cell = row.GetCell(column);
             if (cell == null) return string.Empty;
+            // A formula cell reads as the result it last computed, not as its formula text.
+            CellType type = cell.CellType == CellType.Formula ? cell.CachedFormulaResultType : cell.CellType;
             // Numeric cells are formatted with the invariant culture, so a code typed as a number,
             // e.g. 1001, reads as "1001".
-            if (cell.CellType == CellType.Numeric)
+            if (type == CellType.Numeric)
                 return cell.NumericCellValue.ToString(CultureInfo.InvariantCulture);
-            return cell.ToString() ?? string.Empty;
+            return type == CellType.String ? cell.StringCellValue : cell.ToString() ?? string.Empty;
         }
 
         internal static decimal ReadDecimal(IRow row, int column)
         {
             ICell cell = row.GetCell(column);
             if (cell == null) return 0;
-            if (cell.CellType == CellType.Numeric) return (decimal)cell.NumericCellValue;
+            // A formula cell reads as the result it last computed, not as its formula text.
+            CellType type = cell.CellType == CellType.Formula ? cell.CachedFormulaResultType : cell.CellType;
+            if (type == CellType.Numeric) return (decimal)cell.NumericCellValue;
 
             // Thousands commas are stripped first: "1,234.50" becomes "1234.50". Current culture
             // is tried before invariant.
-            string text = (cell.ToString() ?? string.Empty).Replace(",", string.Empty).Trim();
+            string text = ReadText(row, column).Replace(",", string.Empty).Trim();
             if (text.Length == 0) return 0;
             if (!decimal.TryParse(text, NumberStyles.Any, CultureInfo.CurrentCulture, out decimal value)
                 && !decimal.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out value))

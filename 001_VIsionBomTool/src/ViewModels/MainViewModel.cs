@@ -456,11 +456,12 @@ namespace VIsionBomTool.ViewModels
 
         /// <summary>
         /// Synchronous save used at shutdown. Returns true when nothing is pending and false when
-        /// the write failed, so the caller can decide whether to close.
+        /// the write failed, so the caller can decide whether to close. An autosave still writing
+        /// counts as pending: the lock below waits for it, and the current state is written again.
         /// </summary>
         public bool TrySaveNow()
         {
-            if (!_dirty)
+            if (!_dirty && !_saveInFlight)
             {
                 return true;
             }
@@ -784,7 +785,8 @@ namespace VIsionBomTool.ViewModels
         private void Workstations_CollectionChanged(object sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
         {
             // A Move puts the same item in both NewItems and OldItems. Attaching before detaching
-            // leaves the subscription count unchanged. A Clear (Reset) fills neither list.
+            // leaves the subscription counts of the station and its rows unchanged. A Clear (Reset)
+            // fills neither list.
             if (e.NewItems != null)
             {
                 foreach (Workstation station in e.NewItems)
@@ -798,6 +800,10 @@ namespace VIsionBomTool.ViewModels
                 {
                     station.PropertyChanged -= Station_PropertyChanged;
                     station.Materials.CollectionChanged -= Materials_CollectionChanged;
+                    foreach (MaterialRow row in station.Materials)
+                    {
+                        row.PropertyChanged -= Material_PropertyChanged;
+                    }
                 }
             }
             // Any add, remove or move of a station marks the project dirty unless _suppressDirty
@@ -846,6 +852,10 @@ namespace VIsionBomTool.ViewModels
             if (e.PropertyName != "LineNo")
             {
                 MarkDirty();
+            }
+            if (e.PropertyName == "Quantity")
+            {
+                OnPropertyChanged("TotalQuantityText");
             }
         }
 
@@ -1143,7 +1153,7 @@ namespace VIsionBomTool.ViewModels
                 LogService.Info("已忽略弹窗期间的下拉添加请求");
                 return;
             }
-            if (SelectedWorkstation == null)
+            if (_isSummaryMode || SelectedWorkstation == null)
             {
                 return;
             }
@@ -1791,6 +1801,10 @@ namespace VIsionBomTool.ViewModels
                 DialogService.Error("导入失败", string.Join(Environment.NewLine, result.Errors));
                 return;
             }
+            // The chosen project info is applied only once the import goes ahead, so a cancelled
+            // import keeps the current values and the backup is labelled with them.
+            string projectName = ProjectName;
+            string projectCode = ProjectCode;
             if (!string.IsNullOrWhiteSpace(result.ProjectName))
             {
                 // Compared ordinally, so a difference in case or spacing also counts as a
@@ -1807,16 +1821,16 @@ namespace VIsionBomTool.ViewModels
                         + "是否用文件中的项目信息覆盖当前值？",
                         "用文件覆盖", "保留当前", false))
                     {
-                        ProjectName = result.ProjectName;
-                        ProjectCode = result.ProjectCode;
+                        projectName = result.ProjectName;
+                        projectCode = result.ProjectCode;
                     }
                 }
             }
             else if (string.IsNullOrWhiteSpace(ProjectName))
             {
                 // 当前为空且文件无项目信息：以文件值填入
-                ProjectName = result.ProjectName;
-                ProjectCode = result.ProjectCode;
+                projectName = result.ProjectName;
+                projectCode = result.ProjectCode;
             }
             // 覆盖前强制备份选择：先导出当前数据，或显式确认不备份
             DialogOutcome backupChoice = DialogService.ConfirmWithCancel(
@@ -1844,6 +1858,8 @@ namespace VIsionBomTool.ViewModels
             {
                 LogService.Error("导入前备份数据库失败", ex);
             }
+            ProjectName = projectName;
+            ProjectCode = projectCode;
             // Suppressed so adding each station does not restart the save timer; one MarkDirty
             // follows.
             _suppressDirty = true;
