@@ -42,7 +42,7 @@ namespace VisionBomTool.Update
         {
             // Unparsable text gives 0.0.0.0. Signature checks use Canonicalize, not the DataMember
             // order of this class.
-            return VisionBomTool.Update.VersionUtil.Parse(Version);
+            return VersionUtil.Parse(Version);
         }
 
         /// <summary>

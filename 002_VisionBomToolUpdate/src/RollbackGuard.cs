@@ -11,7 +11,7 @@ namespace VisionBomTool.Update
             try
             {
                 var name = new DirectoryInfo(directory).Name;
-                File.WriteAllText(Path.Combine(directory, ".launching"), DateTime.UtcNow.ToString("o"));
+                File.WriteAllText(Path.Combine(directory, UpdatePaths.LaunchingMarker), DateTime.UtcNow.ToString("o"));
                 var state = UpdateState.Load();
                 // The count rises before the app has started. Only MarkStarted sets it back to 0,
                 // so every launch that never reaches MarkStarted adds one.
@@ -27,8 +27,8 @@ namespace VisionBomTool.Update
             {
                 if (string.IsNullOrEmpty(directory) || !Directory.Exists(directory))
                     return;
-                File.WriteAllText(Path.Combine(directory, ".started"), DateTime.UtcNow.ToString("o"));
-                TryDelete(Path.Combine(directory, ".launching"));
+                File.WriteAllText(Path.Combine(directory, UpdatePaths.StartedMarker), DateTime.UtcNow.ToString("o"));
+                TryDelete(Path.Combine(directory, UpdatePaths.LaunchingMarker));
                 var state = UpdateState.Load();
                 state.SetFailureCount(new DirectoryInfo(directory).Name, 0);
                 state.Save();
@@ -62,7 +62,7 @@ namespace VisionBomTool.Update
                         continue;
                     if (name.EndsWith(".tmp", StringComparison.OrdinalIgnoreCase))
                         continue;
-                    if (!File.Exists(Path.Combine(dir, "VIsionBomTool.exe")))
+                    if (!File.Exists(Path.Combine(dir, UpdatePaths.AppExeName)))
                         continue;
                     // The newest last-write time wins. Because the comparison is strict, a tie
                     // keeps the directory listed first.
