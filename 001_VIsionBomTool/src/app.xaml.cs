@@ -13,7 +13,7 @@ namespace VIsionBomTool
         public App()
         {
             // The first-run setup dialog opens before any main window exists, so closing it must
-            // not end the app. Shutdown is switched to main-window close at 93.
+            // not end the app. OnStartup switches shutdown to main-window close.
             ShutdownMode = ShutdownMode.OnExplicitShutdown;
             DispatcherUnhandledException += OnDispatcherUnhandledException;
             AppDomain.CurrentDomain.UnhandledException += OnDomainUnhandledException;
@@ -53,8 +53,8 @@ namespace VIsionBomTool
             if (config != null && string.IsNullOrWhiteSpace(config.Database)
                 && !string.IsNullOrWhiteSpace(config.Server) && !string.IsNullOrWhiteSpace(config.User))
             {
-                string matchedDatabase;
-                if (U8ConnectionService.TryResolveDatabase(config, out matchedDatabase))
+                string resolveError;
+                if (U8ConnectionService.TryResolveDatabase(config, out resolveError))
                 {
                     try
                     {
@@ -70,7 +70,7 @@ namespace VIsionBomTool
                 }
                 else
                 {
-                    LogService.Info("数据库自动匹配失败：" + matchedDatabase);
+                    LogService.Info("数据库自动匹配失败：" + resolveError);
                 }
             }
 

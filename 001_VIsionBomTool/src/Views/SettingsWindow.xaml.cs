@@ -129,11 +129,11 @@ namespace VIsionBomTool.Views
                 // ShowStatus and DialogResult can be set directly.
                 var probe = await System.Threading.Tasks.Task.Run(() =>
                 {
-                    string db;
-                    bool ok = U8ConnectionService.TryResolveDatabase(config, out db);
+                    string resolveError;
+                    bool ok = U8ConnectionService.TryResolveDatabase(config, out resolveError);
                     // When resolution fails, the out string is what gets shown as the status
                     // message.
-                    return new { Ok = ok, Error = db };
+                    return new { Ok = ok, Error = resolveError };
                 });
                 if (!probe.Ok)
                 {
