@@ -118,9 +118,9 @@ VALUES ($station, $line, $code, $name, $std, $spec, $cost, $qty, $remark, $manua
         }
 
         /// <summary>Project name and code; empty strings when unset.</summary>
-        public ValueTuple<string, string> LoadSettings()
+        public (string Name, string Code) LoadSettings()
         {
-            return new ValueTuple<string, string>(
+            return (
                 GetSetting("ProjectName") ?? string.Empty,
                 GetSetting("ProjectCode") ?? string.Empty);
         }

@@ -149,10 +149,10 @@ namespace VIsionBomTool.Services
             ICellStyle headStyle = workbook.CreateCellStyle();
             IFont headFont = workbook.CreateFont();
             headFont.IsBold = true;
-            headFont.Color = NPOI.SS.UserModel.IndexedColors.White.Index;
+            headFont.Color = IndexedColors.White.Index;
             headStyle.SetFont(headFont);
             headStyle.FillPattern = FillPattern.SolidForeground;
-            headStyle.FillForegroundColor = NPOI.SS.UserModel.IndexedColors.Teal.Index;
+            headStyle.FillForegroundColor = IndexedColors.Teal.Index;
             headStyle.Alignment = HorizontalAlignment.Center;
             headStyle.VerticalAlignment = VerticalAlignment.Center;
 

@@ -735,11 +735,11 @@ namespace VIsionBomTool.ViewModels
                     // AddWorkstation skips any name already taken.
                     _workstationSeq = loaded.Count;
                 }
-                ValueTuple<string, string> settings = _repository.LoadSettings();
+                (string Name, string Code) settings = _repository.LoadSettings();
                 // Written to the fields so that loading the settings does not mark the project
                 // dirty.
-                _projectName = settings.Item1;
-                _projectCode = settings.Item2;
+                _projectName = settings.Name;
+                _projectCode = settings.Code;
                 OnPropertyChanged("ProjectName");
                 OnPropertyChanged("ProjectCode");
             }
@@ -1262,10 +1262,10 @@ namespace VIsionBomTool.ViewModels
         {
             // Advances the counter past any name already taken. Example: with the counter at 2 and
             // 新工位 3 present, the new station is 新工位 4.
-            _workstationSeq = _workstationSeq + 1;
+            _workstationSeq++;
             while (IsNameTaken("新工位 " + _workstationSeq, null))
             {
-                _workstationSeq = _workstationSeq + 1;
+                _workstationSeq++;
             }
             Workstation station = new Workstation
             {

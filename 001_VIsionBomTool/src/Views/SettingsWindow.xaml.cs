@@ -274,17 +274,17 @@ namespace VIsionBomTool.Views
             InventorySourceText.Text = text;
         }
 
-        private static System.Collections.Generic.List<InventorySuggestion> MergeInventory(
-            System.Collections.Generic.List<InventorySuggestion> existing,
-            System.Collections.Generic.List<InventorySuggestion> imported)
+        private static List<InventorySuggestion> MergeInventory(
+            List<InventorySuggestion> existing,
+            List<InventorySuggestion> imported)
         {
             // Keys ignore case, so "a01" and "A01" are the same item. Imported entries are applied
             // last and replace existing ones with the same code. A null InvCode throws.
-            var map = new System.Collections.Generic.Dictionary<string, InventorySuggestion>(System.StringComparer.OrdinalIgnoreCase);
+            var map = new Dictionary<string, InventorySuggestion>(StringComparer.OrdinalIgnoreCase);
             foreach (var item in existing) map[item.InvCode] = item;
             foreach (var item in imported) map[item.InvCode] = item;
             // The result is sorted by code, ignoring case.
-            return map.Values.OrderBy(x => x.InvCode, System.StringComparer.OrdinalIgnoreCase).ToList();
+            return map.Values.OrderBy(x => x.InvCode, StringComparer.OrdinalIgnoreCase).ToList();
         }
 
         private void Cancel_Click(object sender, RoutedEventArgs e)
