@@ -10,7 +10,7 @@ using Xunit;
 
 namespace VisionBomTool.Tests
 {
-    /// <summary>The inventory file (job 5) and the BOM file (jobs 11 and 12).</summary>
+    /// <summary>The inventory file and the BOM file.</summary>
     public sealed class ExcelTests
     {
         private readonly string _home = TestHome.Fresh();

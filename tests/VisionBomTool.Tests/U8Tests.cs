@@ -8,7 +8,7 @@ using Xunit;
 
 namespace VisionBomTool.Tests
 {
-    /// <summary>Jobs 2 and 3 against the SQL Server stand-in and its sample data.</summary>
+    /// <summary>U8 connection and inventory loading against the SQL Server stand-in and its sample data.</summary>
     public sealed class U8Tests : IDisposable
     {
         private readonly TdsServer _server;

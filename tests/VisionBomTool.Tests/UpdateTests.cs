@@ -13,7 +13,7 @@ using Xunit;
 
 namespace VisionBomTool.Tests
 {
-    /// <summary>Online update (job 15), release signing (18) and the launcher (17), with the release-server stand-in.</summary>
+    /// <summary>Online update, release signing and the launcher, with the release-server stand-in.</summary>
     public sealed class UpdateTests : IDisposable
     {
         private readonly string _home = TestHome.Fresh();
