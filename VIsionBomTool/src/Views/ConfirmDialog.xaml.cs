@@ -89,8 +89,7 @@ namespace VIsionBomTool.Views
         private void SetVisual(string backgroundKey, string brushKey, string iconKey)
         {
             IconTile.Background = (Brush)FindResource(backgroundKey);
-            var brush = (Brush)FindResource(brushKey);
-            IconPath.Stroke = brush;
+            IconPath.Stroke = (Brush)FindResource(brushKey);
             IconPath.Data = (Geometry)FindResource(iconKey);
         }
 

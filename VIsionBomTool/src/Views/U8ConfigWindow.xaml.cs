@@ -1,6 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Input;
+using System.Windows.Media;
 using VIsionBomTool.Models;
 using VIsionBomTool.Services;
 
@@ -161,7 +162,7 @@ public partial class U8ConfigWindow : Window
             PasswordVisibleBox.Visibility = Visibility.Visible;
             PasswordVisibleBox.Focus();
             PasswordVisibleBox.CaretIndex = PasswordVisibleBox.Text.Length;
-            PasswordEyeIcon.Data = (System.Windows.Media.Geometry)FindResource("IconEyeOff");
+            PasswordEyeIcon.Data = (Geometry)FindResource("IconEyeOff");
             TogglePasswordButton.ToolTip = "隐藏密码";
         }
         else
@@ -170,7 +171,7 @@ public partial class U8ConfigWindow : Window
             PasswordVisibleBox.Visibility = Visibility.Collapsed;
             PasswordBox.Visibility = Visibility.Visible;
             PasswordBox.Focus();
-            PasswordEyeIcon.Data = (System.Windows.Media.Geometry)FindResource("IconEye");
+            PasswordEyeIcon.Data = (Geometry)FindResource("IconEye");
             TogglePasswordButton.ToolTip = "显示密码";
         }
     }
@@ -183,24 +184,24 @@ public partial class U8ConfigWindow : Window
         StatusBorder.Visibility = Visibility.Visible;
         if (success == true)
         {
-            StatusBorder.Background = (System.Windows.Media.Brush)FindResource("SuccessSoftBrush");
-            StatusText.Foreground = (System.Windows.Media.Brush)FindResource("SuccessBrush");
-            StatusIcon.Stroke = (System.Windows.Media.Brush)FindResource("SuccessBrush");
-            StatusIcon.Data = (System.Windows.Media.Geometry)FindResource("IconCheck");
+            StatusBorder.Background = (Brush)FindResource("SuccessSoftBrush");
+            StatusText.Foreground = (Brush)FindResource("SuccessBrush");
+            StatusIcon.Stroke = (Brush)FindResource("SuccessBrush");
+            StatusIcon.Data = (Geometry)FindResource("IconCheck");
         }
         else if (success == false)
         {
-            StatusBorder.Background = (System.Windows.Media.Brush)FindResource("DangerSoftBrush");
-            StatusText.Foreground = (System.Windows.Media.Brush)FindResource("DangerBrush");
-            StatusIcon.Stroke = (System.Windows.Media.Brush)FindResource("DangerBrush");
-            StatusIcon.Data = (System.Windows.Media.Geometry)FindResource("IconClose");
+            StatusBorder.Background = (Brush)FindResource("DangerSoftBrush");
+            StatusText.Foreground = (Brush)FindResource("DangerBrush");
+            StatusIcon.Stroke = (Brush)FindResource("DangerBrush");
+            StatusIcon.Data = (Geometry)FindResource("IconClose");
         }
         else
         {
-            StatusBorder.Background = (System.Windows.Media.Brush)FindResource("SecondarySoftBrush");
-            StatusText.Foreground = (System.Windows.Media.Brush)FindResource("SecondaryBrush");
-            StatusIcon.Stroke = (System.Windows.Media.Brush)FindResource("SecondaryBrush");
-            StatusIcon.Data = (System.Windows.Media.Geometry)FindResource("IconDatabase");
+            StatusBorder.Background = (Brush)FindResource("SecondarySoftBrush");
+            StatusText.Foreground = (Brush)FindResource("SecondaryBrush");
+            StatusIcon.Stroke = (Brush)FindResource("SecondaryBrush");
+            StatusIcon.Data = (Geometry)FindResource("IconDatabase");
         }
 
         StatusText.Text = message;
